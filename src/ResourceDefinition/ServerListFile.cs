@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using YamlDotNet.Serialization;
+using System.Net.Sockets;
+
+namespace ResourceDefinition
+{
+    public class ServerList
+    {
+        public List<ServerSettings> Servers { get; set; }
+        
+    }
+
+    public class ListedServerConstructs
+    {
+        public HashSet<string> Servers { get; set; }
+    }
+}
