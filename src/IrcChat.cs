@@ -98,6 +98,7 @@ public class IrcChat {
 		connection.Listener.OnQuit += OnQuitHandler;
 		connection.Listener.OnError += OnErrorHandler;
 		connection.Listener.OnDisconnected += OnDisconnectedHandler;
+		Messenger.Global.AddListener<string, CommandResult>(Msg.SendCommand, OnSendCommandHandler);
 	}
 
 	private void UnregisterListeners() {
@@ -109,6 +110,7 @@ public class IrcChat {
 		connection.Listener.OnQuit -= OnQuitHandler;
 		connection.Listener.OnError -= OnErrorHandler;
 		connection.Listener.OnDisconnected -= OnDisconnectedHandler;
+		Messenger.Global.RemoveListener<string, CommandResult>(Msg.SendCommand, OnSendCommandHandler);
 	}
 
 	private void CreateConnection() {
@@ -308,7 +310,7 @@ public class IrcChat {
 		string msg = cmd.Substring(indexOfSecondSpace+1);
 
 		connection.Sender.PrivateMessage(toNick, msg);
-		OnPrivateMessageOutbound(ServerName, toNick, msg);
+		if (OnPrivateMessageOutbound != null) OnPrivateMessageOutbound(ServerName, toNick, msg);
 		error = null;
 		return true;
 	}
@@ -405,10 +407,44 @@ public class IrcChat {
 		}
 	}
 
+	// Handles a command posted by SendMessage: "/m NICK TEXT" is a private message, anything else
+	// goes to the IRC server as it is, without its '/'.
+	private void OnSendCommandHandler(string cmd, CommandResult result) {
+		string error = null;
+		cmd = cmd.Substring(1);
+		try {
+			if (cmd.StartsWith("m ")) {
+				result.WasSuccessful = SendPrivateMessage(cmd, out error);
+			} else {
+				connection.Sender.Raw(cmd);
+				result.WasSuccessful = true;
+			}
+		}
+		catch (Exception e) {
+			error = e.Message;
+			result.WasSuccessful = false;
+		}
+		result.ErrorMsg = error;
+	}
+
 	private void OnDisconnectedHandler() {
 		registered = false;
 		UnregisterListeners();
 		Logger.LogPrivate(string.Format("IRC: Connection to server \"{0}\" has been closed.", Address));
 		if (OnServerDisconnect != null) OnServerDisconnect(ServerName);
 	}
+}
+
+public enum IrcMsgStatus {
+	SuccessfulCommand,
+	SuccessfulMessage,
+	Error
+}
+
+/// <summary>
+/// IRC error numerics (RFC 2812) that an ordinary start on the local IRC server raises and that
+/// mean nothing to the server.
+/// </summary>
+public enum IrcIgnoredError {
+	ERR_NOMOTD = 422
 }

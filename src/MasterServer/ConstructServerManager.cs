@@ -349,7 +349,9 @@ namespace MasterServer
 			constructName = constructName.ToLower();
 			RemoveConstruct (constructName);
 
-			if (playersWaitingForConstruct.ContainsKey (constructName))
+			// Players still waiting keep waiting for the construct to start again.
+			List<string> waitingPlayers;
+			if (playersWaitingForConstruct.TryGetValue (constructName, out waitingPlayers) && waitingPlayers.Count > 0)
 			{
 				int startConstructError = StartConstruct (constructName);
 				if (startConstructError == 1)
@@ -520,6 +522,13 @@ namespace MasterServer
 
 		static void KillConstructProcess(string constructName)
 		{
+			var process = constructs[constructName].Process;
+			if (!process.HasExited)
+				process.Kill ();
+
+			DisconnectPlayersWaitingForConstructWithReason (constructName, 
+				NetBase.ConnectionDeclinedMsg.Reason.ConstructTimedOut);
+			RemoveConstruct (constructName);
 		}
 
 		static void RemoveConstruct(string constructName)
@@ -528,10 +537,6 @@ namespace MasterServer
 			// the stack before the entry is removed, so it can be reused by the next start.
 			availablePorts.Push(constructs[constructName].Port);
             constructs.Remove(constructName);
-			// Players still waiting are sent ConstructTimedOut here, so in OnConstructShutDown the
-			// restart check just after this call sees a list emptied by Clear.
-			DisconnectPlayersWaitingForConstructWithReason (constructName, 
-				NetBase.ConnectionDeclinedMsg.Reason.ConstructTimedOut);
 			MarkZippedConstructInfoDataAsDirty ();
 		}
 

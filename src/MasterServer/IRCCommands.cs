@@ -51,7 +51,8 @@ namespace MasterServer
         {
             // The match is the first entry beginning with "user:", ignoring case. A password that
             // contains ':' fails the two-part check below.
-            var match = Config.ConfigFile.Admins.FirstOrDefault(a => 
+            // An Admins entry with no items reads as null.
+            var match = (Config.ConfigFile.Admins ?? new string[0]).FirstOrDefault(a => 
                 a.ToLower().StartsWith(user.ToLower() + ":"));
             
             if (match == null)

@@ -385,7 +385,7 @@ namespace MasterServer
         {
             if(connectedPlayers[player].ResourceChecksReceived >= MaxResourceChecks)
             {
-                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.ResourceCheckLimitReached);
+                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.PassedResourceCheckLimit);
                 return true;
             }
             return false;
@@ -661,7 +661,7 @@ namespace MasterServer
             if(new Version(msg.CalmerioVersion) != VersionConfig.CalmerioVersion)
             {
                 Logger.Log($"Player \"{msg.UserName}\" login declined. Client is trying to connect with version {msg.CalmerioVersion}.", true);
-                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.CalmerioVersionInvalid);
+                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.CalmerioVersionMismatch);
                 return;
             }
 
@@ -669,7 +669,7 @@ namespace MasterServer
             if(CurrentPlayersCount >= MaxPlayers)
             {
                 Logger.Log($"Player \"{msg.UserName}\" login declined. {CurrentPlayersCount}/{MaxPlayers} players already online on the server.", true);
-                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.GenericMaxPlayersConnected);
+                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.MaxPlayersServer);
                 return;
             }
 
@@ -678,7 +678,7 @@ namespace MasterServer
             if(cstctct != null && cstctct.IsFull())
             {
                 Logger.Log($"Player \"{msg.UserName}\" login declined. {cstctct.Players.Length}/{cstctct.MaxPlayers} players already online on the construct.", true);
-                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.ConstructMaxPlayersConnected);
+                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.MaxPlayersConstruct);
                 return;
             }
             
@@ -686,7 +686,7 @@ namespace MasterServer
             if(connectedPlayersByName.ContainsKey(msg.UserName))
             {
                 Logger.Log($"Player \"{msg.UserName}\" login declined. {msg.UserName} already logged in.", true);
-                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.AlreadyLoggedIn);
+                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.DuplicateLogin);
                 return;
             }
             
@@ -735,7 +735,7 @@ namespace MasterServer
             {
                 if(respMsg == null) // Some internal error. Let's kick the player back to lobby?
                 {
-                    DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.GenericServerResourcesError);
+                    DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.ServerError);
                     return; 
                 }
 
@@ -783,7 +783,7 @@ namespace MasterServer
                 byte[] zippedResources;
                 if(!ResourceManager.ServerGetZippedResourcePack(connectedPlayers[player].DownloadRequiredMsg, connectedPlayers[player].TargetConstruct, out zippedResources))
                 {
-                    DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.GenericServerResourcesError);
+                    DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.ServerError);
                     return;
                 }
                 connectedPlayers[player].ZippedResourceBytes = zippedResources;
@@ -889,7 +889,7 @@ namespace MasterServer
             }
             catch(ArgumentException ex)
             {
-                var rejectMsg = new ServerRejectNewConstructReplyMsg(msg.NewConstructName, msg.TimeStamp, ServerRejectNewConstructReplyMsg.Reason.ConstructAlreadyExists);
+                var rejectMsg = new ServerRejectNewConstructReplyMsg(msg.NewConstructName, msg.TimeStamp, ServerRejectNewConstructReplyMsg.Reason.ErrorCreatingConstruct);
                 rejectMsg.OverrideReasonFeedback("An error occurred while trying to create the new construct: " + ex.Message);
                 SendMessageToPlayer(MessageType.ServerRejectNewConstructReply, rejectMsg, player);
                 return;

@@ -33,7 +33,7 @@ namespace MasterServer
         /// </summary>
         public static bool CreateIRCConfigFile()
         {
-            string sourcePath = Config.RootPath + Config.ConfigFile.IRCServerConfigCalmerioSource;
+            string sourcePath = Config.RootPath + Config.ConfigFile.IRCServerConfigPlxsysSource;
             string targetPath = Config.RootPath + Config.ConfigFile.IRCServerTargetConfig;
 
             string config;

@@ -5,12 +5,9 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
-using GameSessionState = MasterServer.ClientState.GSS;
-using ClientSessionState = MasterServer.ClientState.CS;
 using System.Net.Sockets;
 using MasterServer;
 using System.Diagnostics;
-using VertexFormat = NetBase.VertexFormat;
 using System.Security.Cryptography;
 
 namespace MasterServer
@@ -50,13 +47,21 @@ namespace MasterServer
         {
             try
             {
-                Logger.Log($"Calmerio Server v{NetBase.NetDefines.CalmerioVersion}");
+                Logger.Log($"Calmerio Server v{VersionConfig.CalmerioVersion}");
 
-                // Register this callback on console close event
-                handler = new ConsoleEventDelegate(ConsoleEventCallback);
-                SetConsoleCtrlHandler(handler, true);
+                // Register this callback on console close event; elsewhere Ctrl+C stands for it
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    handler = new ConsoleEventDelegate(ConsoleEventCallback);
+                    SetConsoleCtrlHandler(handler, true);
+                }
+                else
+                {
+                    Console.CancelKeyPress += (sender, e) => ConsoleEventCallback(2);
+                }
 
                 ProcessComandLineArguments(args);
+                Config.Initialise();
 
                 if (!Config.LoadConfigMasterServer())
                 {
@@ -237,7 +242,7 @@ namespace MasterServer
                 return true;
             }
 
-            if (Config.ConfigFile.IRCUseCalmerioConfig)
+            if (Config.ConfigFile.IRCUsePlxsysConfig)
             {
                 if (!ResourceManager.CreateIRCConfigFile())
                 {
@@ -354,6 +359,10 @@ namespace MasterServer
                 {
                     foreach (var com in Config.ConfigFile.OnConnectCommands)
                     {
+                        if (Irc.SendMessage(null, "/" + com, out string error) == IrcMsgStatus.Error)
+                        {
+                            Logger.LogError($"On-connect command \"{com}\" failed: {error}");
+                        }
                     }
                 }
             }
@@ -407,7 +416,6 @@ namespace MasterServer
 
         private static void StaticInitialisation()
         {
-            Config.Initialise();
             ConstructServerManager.Initialise();
             Network.Initialise();
             IrcChat.Initialise();

@@ -236,4 +236,88 @@ namespace ResourceDefinition
             }
         }
     }
+
+    public class AudioFile
+    {
+        #region File Properties
+
+        public string File { get; set; }
+
+        #endregion //File Properties
+
+        public void CompleteCalculatedFields(ResourceSet resourceSet, AudioSet audioSet)
+        {
+            File = ResourceUtil.ResolveFileVariable(resourceSet, File);
+        }
+    }
+
+    public class BackgroundSet
+    {
+        #region File Properties
+
+        public Background[] Backgrounds { get; set; }
+
+        #endregion //File Properties
+
+        public void CompleteCalculatedFields(ResourceSet resourceSet)
+        {
+            if (Backgrounds == null)
+                return;
+
+            for (int i = 0; i < Backgrounds.Length; i++)
+            {
+                Backgrounds[i].CompleteCalculatedFields(resourceSet, this);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A sky box: one texture for each side.
+    /// </summary>
+    public class Background
+    {
+        #region File Properties
+
+        public string RightTex { get; set; }
+        public string LeftTex { get; set; }
+        public string TopTex { get; set; }
+        public string BottomTex { get; set; }
+        public string FrontTex { get; set; }
+        public string BackTex { get; set; }
+
+        #endregion //File Properties
+
+        public void CompleteCalculatedFields(ResourceSet resourceSet, BackgroundSet backgroundSet)
+        {
+            RightTex = ResourceUtil.ResolveFileVariable(resourceSet, RightTex);
+            LeftTex = ResourceUtil.ResolveFileVariable(resourceSet, LeftTex);
+            TopTex = ResourceUtil.ResolveFileVariable(resourceSet, TopTex);
+            BottomTex = ResourceUtil.ResolveFileVariable(resourceSet, BottomTex);
+            FrontTex = ResourceUtil.ResolveFileVariable(resourceSet, FrontTex);
+            BackTex = ResourceUtil.ResolveFileVariable(resourceSet, BackTex);
+        }
+    }
+
+    public static class ResourceUtil
+    {
+        /// <summary>
+        /// A path relative to the resources folder is local. A web URL, such as a resolved file
+        /// variable, is not.
+        /// </summary>
+        public static bool PathIsLocalFilePath(string path)
+        {
+            Uri uri;
+            return !Uri.TryCreate(path, UriKind.Absolute, out uri) || uri.IsFile;
+        }
+
+        /// <summary>
+        /// Returns the Url of the file variable with this name, as BlockFace does for its
+        /// textures, or the name itself when the set lists no such file.
+        /// </summary>
+        public static string ResolveFileVariable(ResourceSet resourceSet, string name)
+        {
+            var fileRef = resourceSet.Files.Where(f => f.Name == name).FirstOrDefault();
+            return fileRef != null ? fileRef.Url : name;
+        }
+    }
 }

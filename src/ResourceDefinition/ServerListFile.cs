@@ -10,6 +10,13 @@ namespace ResourceDefinition
         
     }
 
+    /// <summary>
+    /// One entry of a ServerList.
+    /// </summary>
+    public class ServerSettings
+    {
+    }
+
     public class ListedServerConstructs
     {
         public HashSet<string> Servers { get; set; }

@@ -1,0 +1,7 @@
+namespace MasterServer {
+	public enum ConstructState {
+		Starting,
+		Ready,
+		Closing
+	}
+}

@@ -1,0 +1,139 @@
+using System;
+using System.IO;
+using System.Linq;
+using NetBase;
+using Xunit;
+
+/// <summary>
+/// A first run: no config, so the defaults, the local IRC server and the default ports.
+/// </summary>
+public sealed class FirstRunServer : IDisposable
+{
+    public readonly TestServer Server = new TestServer();
+
+    public FirstRunServer()
+    {
+        Server.WaitFor("listening for players", 60);
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+    }
+}
+
+public class StartUpTests : IClassFixture<FirstRunServer>
+{
+    readonly TestServer server;
+
+    public StartUpTests(FirstRunServer fixture)
+    {
+        server = fixture.Server;
+    }
+
+    [Fact]
+    public void FirstRunWritesDefaultsAndContentFolders()
+    {
+        Assert.Equal(ResourceDefinition.ConfigMasterServer.DefaultConfig(), File.ReadAllText(server.Root + "ConfigMasterServer.txt"));
+        Assert.True(File.Exists(server.Root + "ListedServerConstructs.txt"));
+        Assert.True(Directory.Exists(server.Root + "Content/Constructs"));
+        Assert.True(Directory.Exists(server.Root + "Content/Resources"));
+    }
+
+    [Fact]
+    public void LocalIrcServerIsStartedFromTheTemplateAndBothChannelsAreJoinedBeforeThePortsOpen()
+    {
+        string ircConfig = File.ReadAllText(server.Root + "InspIRCd/conf/inspircd.conf");
+        Assert.Contains("port=\"19602\"", ircConfig);
+        Assert.DoesNotContain("Calmerio:", ircConfig);
+        Assert.Single(TestServer.Pids(server.Root + "InspIRCd/conf/inspircd.conf").Values, l => l.Contains("/usr/sbin/inspircd"));
+
+        using (var user = new IrcUser(server.IrcPort, "watcher"))
+        {
+            user.Send("WHOIS PlxsysServer");
+            string channels = user.WaitFor(" 319 ");
+            Assert.Contains("#PlxsysServer ", channels + " ");
+            Assert.Contains("#PlxsysServerLog", channels);
+        }
+        Assert.True(server.WaitFor("IRC connection to server") < server.WaitFor("listening for constructs"));
+        Assert.True(server.WaitFor("IRC connection to server") < server.WaitFor("listening for players"));
+    }
+
+    [Fact]
+    public void OnConnectCommandReachesTheIrcServer()
+    {
+        // The default command is "oper Server Server".
+        using (var user = new IrcUser(server.IrcPort, "watcher2"))
+        {
+            user.Send("WHOIS PlxsysServer");
+            user.WaitFor(" 313 ", "PlxsysServer");
+        }
+    }
+
+    [Fact]
+    public void LogLinesReachBothChannels()
+    {
+        using (var user = new IrcUser(server.IrcPort, "reader"))
+        {
+            user.Send("JOIN #PlxsysServer,#PlxsysServerLog");
+            user.WaitFor(" 366 ", "#PlxsysServerLog");
+            // A private message without a command is refused with a standard log line.
+            user.Send("PRIVMSG PlxsysServer :hello");
+            string first = user.WaitFor("PRIVMSG #PlxsysServer", "Invalid command received");
+            string second = user.WaitFor("PRIVMSG #PlxsysServer", "Invalid command received");
+            Assert.NotEqual(first, second);
+        }
+    }
+
+    [Fact]
+    public void ExternalIrcServerIsUsedInsteadOfALocalOne()
+    {
+        using (var external = new TestServer(c =>
+        {
+            c = TestServer.Set(c, "UseExternalIRCServer", "True");
+            c = TestServer.Set(c, "ExternalIRCServerPort", server.IrcPort);
+            c = TestServer.Set(c, "ServerNick", "OtherServer");
+            c = TestServer.Set(c, "ServerChannel", "OtherChannel");
+            return TestServer.Set(c, "ServerDetailedLogChannel", "OtherLog");
+        }))
+        {
+            external.WaitFor("listening for players", 60);
+            Assert.Contains(external.Output, l => l.Contains($"IRC connecting to server \"127.0.0.1:{server.IrcPort}\""));
+            Assert.DoesNotContain(external.Output, l => l.Contains("Running"));
+            Assert.False(File.Exists(external.Root + "InspIRCd/conf/inspircd.conf"));
+            using (var user = new IrcUser(server.IrcPort, "watcher3"))
+            {
+                user.Send("WHOIS OtherServer");
+                user.WaitFor(" 319 ", "#OtherChannel", "#OtherLog");
+            }
+        }
+    }
+}
+
+public class ConfigTests
+{
+    [Fact]
+    public void ConfigOfAnotherVersionIsBackedUpAndReplaced()
+    {
+        using (var server = new TestServer(c => c.Replace("ConfigVersion: 0.1", "ConfigVersion: 0.0")))
+        {
+            Assert.True(TestServer.Eventually(() => Directory.GetFiles(server.Root, "ConfigMasterServer Backup (v0.0) *.txt").Length == 1, 30));
+            server.WaitFor("IRC");
+            Assert.Equal(ResourceDefinition.ConfigMasterServer.DefaultConfig(), File.ReadAllText(server.Root + "ConfigMasterServer.txt"));
+        }
+    }
+
+    [Theory]
+    [InlineData("LastAssignedConstructPort", "FirstAssignedConstructPort", -1, "last construct port is lower")]
+    [InlineData("MasterServerPlayerPort", "MasterServerConstructPort", 0, "player port and master server construct port are the same")]
+    [InlineData("MasterServerPlayerPort", "FirstAssignedConstructPort", 1, "player port is within the range")]
+    [InlineData("MasterServerConstructPort", "FirstAssignedConstructPort", 1, "construct port is within the range")]
+    public void BadPortSettingsFallBackToTheDefaults(string key, string otherKey, int offset, string error)
+    {
+        using (var server = new TestServer(c => TestServer.Set(c, key, TestServer.Get(c, otherKey) + offset)))
+        {
+            Assert.True(server.WaitFor(error) < server.WaitFor($"listening for players on port {TestServer.DefaultPlayerPort}.", 60));
+            server.WaitFor($"listening for constructs on port {TestServer.DefaultPlayerPort + 1}.");
+        }
+    }
+}
