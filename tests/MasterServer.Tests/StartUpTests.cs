@@ -137,3 +137,73 @@ public class ConfigTests
         }
     }
 }
+
+public class AdminCommandTests
+{
+    static TestServer StartWithAdmins()
+    {
+        var server = new TestServer(c => c.Replace("Admins:", "Admins:\n- tester:secret\n- broken:a:b"));
+        server.WaitFor("listening for players", 60);
+        return server;
+    }
+
+    [Fact]
+    public void RestartStartsTheProcessAgainWithItsArguments()
+    {
+        using (var server = StartWithAdmins())
+        using (var admin = new IrcUser(server.IrcPort, "tester"))
+        {
+            admin.Send("PRIVMSG PlxsysServer :secret restart");
+            server.WaitFor("Calmerio Server v", 60, 2);
+            server.WaitFor("Process \"InspIRCd\" already running.");
+            server.WaitFor($"listening for players on port {server.PlayerPort}", 60, 2);
+        }
+    }
+
+    [Fact]
+    public void CommandsFromUnknownUsersWithWrongPasswordsOrBadEntriesAreRefused()
+    {
+        using (var server = StartWithAdmins())
+        {
+            using (var admin = new IrcUser(server.IrcPort, "tester"))
+            {
+                admin.Send("PRIVMSG PlxsysServer :wrong restart");
+                server.WaitFor("Invalid password provided by user: tester");
+                admin.Send("PRIVMSG PlxsysServer :secret dance");
+                server.WaitFor("Unknown command from user: tester");
+            }
+            using (var stranger = new IrcUser(server.IrcPort, "stranger"))
+            {
+                stranger.Send("PRIVMSG PlxsysServer :secret restart");
+                server.WaitFor("Invalid auth attempt from unknown user: stranger");
+            }
+            using (var broken = new IrcUser(server.IrcPort, "broken"))
+            {
+                broken.Send("PRIVMSG PlxsysServer :a restart");
+                server.WaitFor("Invalid admin settings in config for user: broken");
+            }
+            Assert.Single(server.Output, l => l.Contains("Calmerio Server v"));
+        }
+    }
+}
+
+public class ConsoleCloseTests
+{
+    [Fact]
+    public void CtrlCEndsTheIrcServerAndClosesAllConnections()
+    {
+        using (var server = new TestServer(c => c, terminal: true))
+        {
+            server.WaitFor("listening for players", 60);
+            var ircServer = TestServer.Pids(server.Root + "InspIRCd/conf").Keys.Single();
+            using (var player = new NetClient(server.PlayerPort))
+            {
+                server.CtrlC();
+                server.WaitFor("Closing.");
+                Assert.Null(player.Read(1));
+            }
+            Assert.True(server.WaitForExit(10));
+            Assert.True(TestServer.Eventually(() => !Directory.Exists("/proc/" + ircServer), 10));
+        }
+    }
+}

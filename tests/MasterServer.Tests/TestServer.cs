@@ -86,6 +86,11 @@ public sealed class TestServer : IDisposable
         return index;
     }
 
+    public int Count(string text)
+    {
+        return Output.Count(l => l.Contains(text));
+    }
+
     public void CtrlC()
     {
         process.StandardInput.Write("\x03");

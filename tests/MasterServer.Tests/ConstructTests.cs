@@ -1,0 +1,193 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using NetBase;
+using Xunit;
+
+/// <summary>
+/// A server that checks its constructs every second and closes one silent for 20 seconds, a
+/// little more than the stand-in's ping interval.
+/// </summary>
+public sealed class ConstructServer : IDisposable
+{
+    public readonly TestServer Server;
+
+    public ConstructServer()
+    {
+        Server = new TestServer(c => TestServer.Set(TestServer.Set(c, "ConstructCheckupIntervalSeconds", 1), "ConstructPingTimeout", 20), root =>
+        {
+            foreach (var name in new[] { "Home", "Square", "Plaza", "Park", "Dock" })
+                PlayerServer.WriteConstruct(root, name, "BackgroundMusicShuffle: false\n");
+        });
+        Server.WaitFor("listening for players", 60);
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+    }
+}
+
+public class ConstructTests : IClassFixture<ConstructServer>
+{
+    readonly TestServer server;
+
+    public ConstructTests(ConstructServer fixture)
+    {
+        server = fixture.Server;
+    }
+
+    /// <summary>
+    /// Logs a player in with the construct's file already in hand, and asks to be let in.
+    /// </summary>
+    NetClient Admit(string player, string construct)
+    {
+        var client = new NetClient(server.PlayerPort);
+        client.Send(MessageType.PlayerLoginRequest, new PlayerLoginRequestMsg(player, construct));
+        uint seed = client.Receive<ResourceChallengeMsg>(MessageType.ResourceChallenge).HashSeed;
+        byte[] file = File.ReadAllBytes($"{server.Root}Content/Constructs/Server/{construct}/{construct} - Construct.txt");
+        client.Send(MessageType.ServerResourceRequirementsReply, new ServerResourceRequirementsReplyMsg(new[] { "R:C:" + construct }, new[] { new XXHash(seed).GetHash(file) }, new string[0], new uint[0]));
+        client.Receive<ServerResourcesConfirmedMsg>(MessageType.ServerResourcesConfirmed);
+        client.Send(MessageType.WebResourcesAcquired, new WebResourcesAcquiredMsg());
+        return client;
+    }
+
+    static string StandIn(string construct)
+    {
+        return "Calmerio.exe.*-construct:" + construct.ToLower();
+    }
+
+    /// <summary>
+    /// Ends the stand-in the server started and checks in in its place, with its token.
+    /// </summary>
+    NetClient TakeOver(string construct, out ulong token)
+    {
+        var standIn = TestServer.Pids(StandIn(construct)).Values.Single();
+        token = ulong.Parse(Regex.Match(standIn, @"-connectiontoken:(\d+)").Groups[1].Value);
+        int disconnected = server.Count("Construct Disconnected.");
+        TestServer.Run("pkill", "-KILL -f " + StandIn(construct));
+        server.WaitFor("Construct Disconnected.", 30, disconnected + 1);
+        var client = new NetClient(server.ConstructPort);
+        client.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg(construct, token, 20));
+        return client;
+    }
+
+    [Fact]
+    public void AdmissionStartsTheConstructAndAuthorisesThePlayer()
+    {
+        using (var player = Admit("anna", "Home"))
+        {
+            var authorised = player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+            var standIn = TestServer.Pids(StandIn("Home")).Values.Single();
+            Assert.Contains($"-constructport:{authorised.Port} ", standIn);
+            Assert.Contains($"-connectiontoken:", standIn);
+            Assert.InRange(authorised.Port, server.PlayerPort + 3, server.PlayerPort + 50);
+            Assert.NotEqual(0UL, authorised.ConnectionToken);
+            server.WaitFor($">home: Construct server started on port {authorised.Port}.");
+        }
+    }
+
+    [Fact]
+    public void CheckInNeedsTheTokenAndHandsOnWaitingPlayers()
+    {
+        using (var player = Admit("bert", "Square"))
+        {
+            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+            int disconnected;
+            using (var construct = TakeOver("Square", out ulong token))
+            {
+                disconnected = server.Count("Construct Disconnected.");
+                Assert.False(construct.Receive<PublicListingUpdateMsg>(MessageType.PublicListingUpdate).ListPublicly);
+                Assert.Equal("bert", construct.Receive<PlayerLoginExpectedMsg>(MessageType.PlayerLoginExpected).PlayerName);
+                using (var duplicate = new NetClient(server.ConstructPort))
+                {
+                    duplicate.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg("Square", token, 20));
+                    duplicate.ReceiveDeclined(ConnectionDeclinedMsg.Reason.DuplicateLoginConstruct);
+                }
+            }
+            server.WaitFor("Construct Disconnected.", 30, disconnected + 1);
+            using (var impostor = new NetClient(server.ConstructPort))
+            {
+                impostor.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg("Square", 42, 20));
+                impostor.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ConstructFailedCheckIn);
+            }
+            using (var unknown = new NetClient(server.ConstructPort))
+            {
+                unknown.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg("Nowhere", 42, 20));
+                unknown.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ConstructFailedCheckIn);
+            }
+        }
+    }
+
+    [Fact]
+    public void ConstructReportsAreTakenIn()
+    {
+        using (var player = Admit("cleo", "Plaza"))
+        {
+            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+            using (var construct = TakeOver("Plaza", out ulong token))
+            {
+                construct.Receive<PublicListingUpdateMsg>(MessageType.PublicListingUpdate);
+                construct.Receive<PlayerLoginExpectedMsg>(MessageType.PlayerLoginExpected);
+
+                construct.Send(MessageType.LogToMasterServer, new LogToMasterServerMsg("all quiet", Logger.LogType.Warning));
+                server.WaitFor("WARNING: >plaza: all quiet");
+
+                construct.Send(MessageType.ConnectedPlayersUpdate, new ConnectedPlayersUpdateMsg(new[] { "dora" }));
+                construct.Send(MessageType.ConstructMaxPlayersUpdate, ConstructMaxPlayersUpdateMsg.I.WithValues(1));
+                server.WaitFor("Received new max limit (1) update from construct plaza");
+                using (var client = new NetClient(server.PlayerPort))
+                {
+                    client.Send(MessageType.PlayerLoginRequest, new PlayerLoginRequestMsg("eddy", "Plaza"));
+                    client.ReceiveDeclined(ConnectionDeclinedMsg.Reason.MaxPlayersConstruct);
+                }
+
+                construct.Send(MessageType.PublicListingUpdate, new PublicListingUpdateMsg(true));
+                Assert.True(TestServer.Eventually(() => File.ReadAllText(server.Root + "ListedServerConstructs.txt").Contains("- Plaza"), 10));
+                using (var client = new NetClient(server.PlayerPort))
+                {
+                    client.Send(MessageType.ServerConstructInfoRequest);
+                    var zipped = client.Receive<ServerConstructInfoMsg>(MessageType.ServerConstructInfoReply).ConstructDataBytes;
+                    using (var stream = new MemoryStream(Compression.ZipDecodeByteArray(zipped)))
+                    {
+                        var plaza = ((ConstructInfoData[])CrossAssemblyBinaryFormatter.Get().Deserialize(stream)).Single(c => c.Name.ToLower() == "plaza");
+                        Assert.Equal(new[] { "dora" }, plaza.Players);
+                        Assert.Equal(1, plaza.MaxPlayers);
+                    }
+                }
+
+                construct.Send(MessageType.PlayerLoginExpectedConfirmed, new PlayerLoginExpectedConfirmedMsg("cleo", 4321, 99, 5));
+                var authorised = player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+                Assert.Equal((4321, 99UL, 5L), (authorised.Port, authorised.ConnectionToken, authorised.ConstructDBCreateTimeUTCTicks));
+            }
+        }
+    }
+
+    [Fact]
+    public void ShutDownFreesThePortAndStartsAgainForPlayersStillWaiting()
+    {
+        using (var player = Admit("fred", "Park"))
+        {
+            int port = player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port;
+            // The stand-in's expected login lapses after 15 seconds, and it shuts down 20 later.
+            server.WaitFor("Construct \"park\" has shut down.", 60);
+            Assert.Equal(port, player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port);
+        }
+    }
+
+    [Fact]
+    public void SilentConstructIsKilledAndItsWaitingPlayersTold()
+    {
+        using (var player = Admit("gina", "Dock"))
+        {
+            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+            TestServer.Run("pkill", "-STOP -f " + StandIn("Dock"));
+            player.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ConstructTimedOut);
+            server.WaitFor("No pings received recently from Constuct \"dock\"");
+            Assert.True(TestServer.Eventually(() => TestServer.Pids(StandIn("Dock")).Count == 0, 10));
+            using (var again = Admit("hugo", "Dock"))
+                again.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+        }
+    }
+}
