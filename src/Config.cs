@@ -27,8 +27,8 @@ public class Config {
 
 	private static void SetupPaths() {
 		// CodeBase is a file URI, so it goes through Uri.LocalPath to get a plain local folder.
-		// The trailing backslash lets the other paths be appended directly.
-		RootPath = MasterServer.Server.RootPath != null ? MasterServer.Server.RootPath : Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + "\\";
+		// The trailing separator lets the other paths be appended directly.
+		RootPath = MasterServer.Server.RootPath != null ? MasterServer.Server.RootPath : Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + Path.DirectorySeparatorChar;
 		ResourceSetsFolder = "Resource Sets\\";
 		SavedConstructsPathRelative = "Content\\Constructs\\";
 		ConstructTemplatesPathRelative = "Content\\Construct Templates\\";

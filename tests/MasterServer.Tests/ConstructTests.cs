@@ -19,7 +19,7 @@ public sealed class ConstructServer : IDisposable
         {
             foreach (var name in new[] { "Home", "Square", "Plaza", "Park", "Dock" })
                 PlayerServer.WriteConstruct(root, name, "BackgroundMusicShuffle: false\n");
-        });
+        }, rootPathArgument: false);
         Server.WaitFor("listening for players", 60);
     }
 

@@ -9,7 +9,7 @@ using Xunit;
 /// </summary>
 public sealed class FirstRunServer : IDisposable
 {
-    public readonly TestServer Server = new TestServer();
+    public readonly TestServer Server = new TestServer(rootPathArgument: false);
 
     public FirstRunServer()
     {
@@ -200,7 +200,13 @@ public class ConsoleCloseTests
             {
                 server.CtrlC();
                 server.WaitFor("Closing.");
-                Assert.Null(player.Read(1));
+                try
+                {
+                    Assert.Null(player.Read(1));
+                }
+                catch (IOException e) when ((e.InnerException as System.Net.Sockets.SocketException)?.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionReset)
+                {
+                }
             }
             Assert.True(server.WaitForExit(10));
             Assert.True(TestServer.Eventually(() => !Directory.Exists("/proc/" + ircServer), 10));

@@ -30,7 +30,9 @@ public sealed class TestServer : IDisposable
     /// <param name="config">Given the default config on ports of this server's own, returns the
     /// config to write; with none, the server writes its defaults.</param>
     /// <param name="terminal">Runs it in a terminal, where Ctrl+C reaches it.</param>
-    public TestServer(Func<string, string> config = null, Action<string> prepare = null, bool terminal = false)
+    /// <param name="rootPathArgument">Names the root with -rootpath; without it, the root is the
+    /// program's own folder. It runs from another folder either way.</param>
+    public TestServer(Func<string, string> config = null, Action<string> prepare = null, bool terminal = false, bool rootPathArgument = true)
     {
         foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*", SearchOption.AllDirectories))
         {
@@ -57,9 +59,9 @@ public sealed class TestServer : IDisposable
         ConstructPort = PlayerPort + 1;
         prepare?.Invoke(Root);
 
-        string command = $"mono MasterServer.exe -rootpath:{Root}";
+        string command = $"mono {Root}MasterServer.exe" + (rootPathArgument ? $" -rootpath:{Root}" : "");
         var info = terminal ? new ProcessStartInfo("script", $"-qfec \"{command}\" /dev/null") : new ProcessStartInfo("mono", command.Substring(5));
-        info.WorkingDirectory = Root;
+        info.WorkingDirectory = Path.GetTempPath();
         info.UseShellExecute = false;
         info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
