@@ -29,11 +29,11 @@ public sealed class ConstructServer : IDisposable
     }
 }
 
-public class ConstructTests : IClassFixture<ConstructServer>
+public abstract class ConstructTestBase : IClassFixture<ConstructServer>
 {
-    readonly TestServer server;
+    protected readonly TestServer server;
 
-    public ConstructTests(ConstructServer fixture)
+    protected ConstructTestBase(ConstructServer fixture)
     {
         server = fixture.Server;
     }
@@ -41,7 +41,7 @@ public class ConstructTests : IClassFixture<ConstructServer>
     /// <summary>
     /// Logs a player in with the construct's file already in hand, and asks to be let in.
     /// </summary>
-    NetClient Admit(string player, string construct)
+    protected NetClient Admit(string player, string construct)
     {
         var client = new NetClient(server.PlayerPort);
         client.Send(MessageType.PlayerLoginRequest, new PlayerLoginRequestMsg(player, construct));
@@ -53,9 +53,17 @@ public class ConstructTests : IClassFixture<ConstructServer>
         return client;
     }
 
-    static string StandIn(string construct)
+    protected static string StandIn(string construct)
     {
         return "Calmerio.exe.*-construct:" + construct.ToLower();
+    }
+
+}
+
+public class ConstructTests : ConstructTestBase
+{
+    public ConstructTests(ConstructServer fixture) : base(fixture)
+    {
     }
 
     /// <summary>
@@ -162,6 +170,16 @@ public class ConstructTests : IClassFixture<ConstructServer>
                 Assert.Equal((4321, 99UL, 5L), (authorised.Port, authorised.ConnectionToken, authorised.ConstructDBCreateTimeUTCTicks));
             }
         }
+    }
+}
+
+/// <summary>
+/// On a server of their own, so that the constructs they leave running stay out of the way.
+/// </summary>
+public class ConstructUpkeepTests : ConstructTestBase
+{
+    public ConstructUpkeepTests(ConstructServer fixture) : base(fixture)
+    {
     }
 
     [Fact]

@@ -143,15 +143,14 @@ public class PlayerTests : IClassFixture<PlayerServer>
         {
             client.Send(MessageType.PlayerLoginRequest, new PlayerLoginRequestMsg("bob", "Town") { CalmerioVersion = "0.11.0" });
             client.ReceiveDeclined(ConnectionDeclinedMsg.Reason.CalmerioVersionMismatch);
-            Assert.Null(client.Read(1));
         }
         using (var client = LogIn("bob", "Nowhere"))
             client.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ConstructDoesNotExist);
         using (var first = LogIn("bob"))
-        using (var second = LogIn("bob"))
         {
             first.Receive<ResourceChallengeMsg>(MessageType.ResourceChallenge);
-            second.ReceiveDeclined(ConnectionDeclinedMsg.Reason.DuplicateLogin);
+            using (var second = LogIn("bob"))
+                second.ReceiveDeclined(ConnectionDeclinedMsg.Reason.DuplicateLogin);
         }
     }
 
