@@ -9,11 +9,11 @@ using Xunit;
 /// A server that checks its constructs every second and closes one silent for 20 seconds, a
 /// little more than the stand-in's ping interval.
 /// </summary>
-public sealed class ConstructServer : IDisposable
+public sealed class ConstructFixture : IDisposable
 {
     public readonly TestServer Server;
 
-    public ConstructServer()
+    public ConstructFixture()
     {
         Server = new TestServer(c => TestServer.Set(TestServer.Set(c, "ConstructCheckupIntervalSeconds", 1), "ConstructPingTimeout", 20), root =>
         {
@@ -29,11 +29,11 @@ public sealed class ConstructServer : IDisposable
     }
 }
 
-public abstract class ConstructTestBase : IClassFixture<ConstructServer>
+public abstract class ConstructTestBase : IClassFixture<ConstructFixture>
 {
     protected readonly TestServer server;
 
-    protected ConstructTestBase(ConstructServer fixture)
+    protected ConstructTestBase(ConstructFixture fixture)
     {
         server = fixture.Server;
     }
@@ -62,7 +62,7 @@ public abstract class ConstructTestBase : IClassFixture<ConstructServer>
 
 public class ConstructTests : ConstructTestBase
 {
-    public ConstructTests(ConstructServer fixture) : base(fixture)
+    public ConstructTests(ConstructFixture fixture) : base(fixture)
     {
     }
 
@@ -178,7 +178,7 @@ public class ConstructTests : ConstructTestBase
 /// </summary>
 public class ConstructUpkeepTests : ConstructTestBase
 {
-    public ConstructUpkeepTests(ConstructServer fixture) : base(fixture)
+    public ConstructUpkeepTests(ConstructFixture fixture) : base(fixture)
     {
     }
 

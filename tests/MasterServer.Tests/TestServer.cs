@@ -14,8 +14,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// The master server as the README starts it, in a folder of its own holding a copy of the built
-/// server, construct server stand-in and IRC launcher, with -rootpath pointing there.
+/// The master server as the README starts it, in a root folder of its own holding a copy of the
+/// built server, construct server stand-in and IRC launcher.
 /// </summary>
 public sealed class TestServer : IDisposable
 {
@@ -40,7 +40,6 @@ public sealed class TestServer : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }
-        Run("chmod", $"+x {Root}InspIRCd/inspircd.exe");
         if (config == null)
         {
             PlayerPort = DefaultPlayerPort;
