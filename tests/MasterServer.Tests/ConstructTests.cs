@@ -55,7 +55,7 @@ public abstract class ConstructTestBase : IClassFixture<ConstructFixture>
 
     protected static string StandIn(string construct)
     {
-        return "Calmerio.exe.*-construct:" + construct.ToLower();
+        return "[-]construct:" + construct.ToLower();
     }
 
 }

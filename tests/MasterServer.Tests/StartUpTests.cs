@@ -45,7 +45,7 @@ public class StartUpTests : IClassFixture<FirstRunServer>
     {
         string ircConfig = File.ReadAllText(server.Root + "InspIRCd/conf/inspircd.conf");
         Assert.Contains("port=\"19602\"", ircConfig);
-        Assert.DoesNotContain("Calmerio:", ircConfig);
+        Assert.Contains("network=\"PlxsysServer\"", ircConfig);
         Assert.Single(TestServer.Pids(server.Root + "InspIRCd/conf/inspircd.conf").Values, l => l.Contains("/usr/sbin/inspircd"));
 
         using (var user = new IrcUser(server.IrcPort, "watcher"))
@@ -154,7 +154,7 @@ public class AdminCommandTests
         using (var admin = new IrcUser(server.IrcPort, "tester"))
         {
             admin.Send("PRIVMSG PlxsysServer :secret restart");
-            server.WaitFor("Calmerio Server v", 60, 2);
+            server.WaitFor($"Server v{VersionConfig.CalmerioVersion}", 60, 2);
             server.WaitFor("Process \"InspIRCd\" already running.");
             server.WaitFor($"listening for players on port {server.PlayerPort}", 60, 2);
         }
@@ -182,7 +182,7 @@ public class AdminCommandTests
                 broken.Send("PRIVMSG PlxsysServer :a restart");
                 server.WaitFor("Invalid admin settings in config for user: broken");
             }
-            Assert.Single(server.Output, l => l.Contains("Calmerio Server v"));
+            Assert.Single(server.Output, l => l.Contains($"Server v{VersionConfig.CalmerioVersion}"));
         }
     }
 }
