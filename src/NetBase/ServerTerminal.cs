@@ -136,7 +136,6 @@ namespace NetBase
                 ConnectedClient client = new ConnectedClient(clientSocket);
                 client.MessageRecived += OnMessageRecived;
                 client.Disconnected += OnClientDisconnection;
-                client.StartListen();
 
                 long handleKey = clientSocket.Handle.ToInt64();
                 if (connectedClients.ContainsKey(handleKey))
@@ -145,6 +144,8 @@ namespace NetBase
                     return;
                 }
                 connectedClients.Add(handleKey, client);
+                // Listening starts once the client is known, so a reply to its first message finds it.
+                client.StartListen();
 
                 RaiseClientConnected(clientSocket);
 
