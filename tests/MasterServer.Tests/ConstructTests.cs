@@ -9,23 +9,14 @@ using Xunit;
 /// A server that checks its constructs every second and closes one silent for 20 seconds, a
 /// little more than the stand-in's ping interval.
 /// </summary>
-public sealed class ConstructFixture : IDisposable
+public sealed class ConstructFixture : ServerFixture
 {
-    public readonly TestServer Server;
-
-    public ConstructFixture()
-    {
-        Server = new TestServer(c => TestServer.Set(TestServer.Set(c, "ConstructCheckupIntervalSeconds", 1), "ConstructPingTimeout", 20), root =>
+    public ConstructFixture() : base(new TestServer(c => TestServer.Set(TestServer.Set(c, "ConstructCheckupIntervalSeconds", 1), "ConstructPingTimeout", 20), root =>
         {
             foreach (var name in new[] { "Home", "Square", "Plaza", "Park", "Dock" })
                 PlayerServer.WriteConstruct(root, name, "BackgroundMusicShuffle: false\n");
-        }, rootPathArgument: false);
-        Server.WaitFor("listening for players", 60);
-    }
-
-    public void Dispose()
+        }, rootPathArgument: false))
     {
-        Server.Dispose();
     }
 }
 

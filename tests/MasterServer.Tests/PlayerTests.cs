@@ -11,7 +11,7 @@ using Xunit;
 /// A server with the construct Town, whose resource set uses local files and a web file, and a
 /// public listing too large to send in one piece.
 /// </summary>
-public sealed class PlayerServer : IDisposable
+public sealed class PlayerServer : ServerFixture
 {
     public const string TownSet = "Id: Blocks\nFiles:\n- Name: Grass\n  Url: http://example.invalid/grass.png\n"
         + "BlockSet:\n  Blocks:\n  - Id: Stone\n    Name: Stone\n    Faces:\n    - Tex1: Textures/stone.png\n      Tex2: Grass\n"
@@ -19,11 +19,7 @@ public sealed class PlayerServer : IDisposable
         + "BackgroundSet:\n  Backgrounds:\n  - RightTex: Sky/right.png\n    LeftTex: Grass\n";
     public static readonly string[] TownAssets = { "Content\\Resources\\Textures/stone.png", "Content\\Resources\\Audio/wind.ogg", "Content\\Resources\\Sky/right.png" };
 
-    public readonly TestServer Server;
-
-    public PlayerServer()
-    {
-        Server = new TestServer(c => c, root =>
+    public PlayerServer() : base(new TestServer(c => c, root =>
         {
             WriteConstruct(root, "Town", "ResourceSetNames:\n- Blocks\n", "Blocks", TownSet);
             foreach (var asset in TownAssets)
@@ -35,8 +31,8 @@ public sealed class PlayerServer : IDisposable
             var random = new Random(1);
             File.WriteAllText(root + "ListedServerConstructs.txt", "Servers:\n- Town\n" + string.Concat(Enumerable.Range(0, 10000)
                 .Select(i => "- " + string.Concat(Enumerable.Range(0, 24).Select(j => (char)('a' + random.Next(26)))) + "\n")));
-        });
-        Server.WaitFor("listening for players", 60);
+        }))
+    {
     }
 
     public static void WriteConstruct(string root, string name, string constructFile, string setName = null, string setFile = null)
@@ -46,11 +42,6 @@ public sealed class PlayerServer : IDisposable
         File.WriteAllText($"{folder}{name} - Construct.txt", constructFile);
         if (setName != null)
             File.WriteAllText($"{folder}Resource Sets/{setName}.txt", setFile);
-    }
-
-    public void Dispose()
-    {
-        Server.Dispose();
     }
 }
 

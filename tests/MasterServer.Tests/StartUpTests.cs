@@ -7,18 +7,10 @@ using Xunit;
 /// <summary>
 /// A first run: no config, so the defaults, the local IRC server and the default ports.
 /// </summary>
-public sealed class FirstRunServer : IDisposable
+public sealed class FirstRunServer : ServerFixture
 {
-    public readonly TestServer Server = new TestServer(rootPathArgument: false);
-
-    public FirstRunServer()
+    public FirstRunServer() : base(new TestServer(rootPathArgument: false))
     {
-        Server.WaitFor("listening for players", 60);
-    }
-
-    public void Dispose()
-    {
-        Server.Dispose();
     }
 }
 

@@ -171,6 +171,25 @@ public sealed class TestServer : IDisposable
 }
 
 /// <summary>
+/// A server that the tests of a class share, started once and ready for players.
+/// </summary>
+public abstract class ServerFixture : IDisposable
+{
+    public readonly TestServer Server;
+
+    protected ServerFixture(TestServer server)
+    {
+        Server = server;
+        Server.WaitFor("listening for players", 60);
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+    }
+}
+
+/// <summary>
 /// A player or construct connection: messages framed with their length first, as ServerTerminal
 /// frames them.
 /// </summary>
