@@ -61,7 +61,7 @@ public class Config {
 		// current time, then replaced by the defaults. Settings in the old file are not carried
 		// over.
 		if (ConfigFile.ConfigVersion != "0.1") {
-			File.Move(configPath, string.Format("{0}ConfigMasterServer Backup (v{1}) {2}.txt", RootPath, ConfigFile.ConfigVersion, DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss")));
+			File.Move(configPath, string.Format("{0}ConfigMasterServer Backup (v{1}) {2}.txt", RootPath, ConfigFile.ConfigVersion, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")));
 			File.WriteAllText(configPath, ResourceDefinition.ConfigMasterServer.DefaultConfig());
 			YamlUtils.TryLoadYAMLFileFromPath(configPath, out result);
 			ConfigFile = result;

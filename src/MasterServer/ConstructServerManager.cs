@@ -330,9 +330,9 @@ namespace MasterServer
             List<string> waitingPlayers;
             if (playersWaitingForConstruct.TryGetValue(constructName, out waitingPlayers))
             {
-                // The waiting list is not cleared after these sends.
                 foreach (var name in waitingPlayers)
                     SendExpectedLoginToConstruct(name, info);
+                playersWaitingForConstruct.Remove(constructName);
             }
 
 			MarkZippedConstructInfoDataAsDirty ();

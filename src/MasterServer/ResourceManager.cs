@@ -51,8 +51,7 @@ namespace MasterServer
             config = config.Replace("Calmerio:ServerName", Config.ConfigFile.ServerName);
             config = config.Replace("Calmerio:ServerDescription", Config.ConfigFile.ServerDescription);
             config = config.Replace("Calmerio:IRCChatServerPort", Config.ConfigFile.IRCChatServerPort.ToString());
-            // The AdminName placeholder is filled with the admin email value, not a name.
-            config = config.Replace("Calmerio:AdminName", Config.ConfigFile.IRCAdminEmail);
+            config = config.Replace("Calmerio:AdminName", Config.ConfigFile.IRCAdminName);
             config = config.Replace("Calmerio:AdminNick", Config.ConfigFile.IRCAdminNickName);
             config = config.Replace("Calmerio:AdminEmail", Config.ConfigFile.IRCAdminEmail);
 

@@ -352,8 +352,8 @@ namespace MasterServer
             // The server string is expected in "host:port" form. Int32.Parse throws if the part
             // after the colon is missing or not a number.
             var s = server.Split(':');
-            if (s[0] == Config.ConfigFile.ExternalIRCServerAddress
-                && (Int32.Parse(s[1]) == Config.ConfigFile.ExternalIRCServerPort))
+            if (s[0] == Irc.Address
+                && (Int32.Parse(s[1]) == Irc.Port))
             {
                 if (Config.ConfigFile.OnConnectCommands != null)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -58,15 +59,15 @@ public class ConstructTests : ConstructTestBase
     }
 
     /// <summary>
-    /// Ends the stand-in the server started and checks in in its place, with its token.
+    /// Ends the stand-in the server started before it checks in, and checks in in its place, with its token.
     /// </summary>
     NetClient TakeOver(string construct, out ulong token)
     {
-        var standIn = TestServer.Pids(StandIn(construct)).Values.Single();
-        token = ulong.Parse(Regex.Match(standIn, @"-connectiontoken:(\d+)").Groups[1].Value);
-        int disconnected = server.Count("Construct Disconnected.");
-        TestServer.Run("pkill", "-KILL -f " + StandIn(construct));
-        server.WaitFor("Construct Disconnected.", 30, disconnected + 1);
+        Dictionary<int, string> standIn = null;
+        Assert.True(TestServer.Eventually(() => (standIn = TestServer.Pids(StandIn(construct))).Count == 1, 10, 0));
+        TestServer.Run("kill", "-KILL " + standIn.Keys.Single());
+        Assert.Equal(0, server.Count($"\"{construct.ToLower()}\" has successfully checked in."));
+        token = ulong.Parse(Regex.Match(standIn.Values.Single(), @"-connectiontoken:(\d+)").Groups[1].Value);
         var client = new NetClient(server.ConstructPort);
         client.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg(construct, token, 20));
         return client;
@@ -92,7 +93,6 @@ public class ConstructTests : ConstructTestBase
     {
         using (var player = Admit("bert", "Square"))
         {
-            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
             int disconnected;
             using (var construct = TakeOver("Square", out ulong token))
             {
@@ -124,7 +124,6 @@ public class ConstructTests : ConstructTestBase
     {
         using (var player = Admit("cleo", "Plaza"))
         {
-            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
             using (var construct = TakeOver("Plaza", out ulong token))
             {
                 construct.Receive<PublicListingUpdateMsg>(MessageType.PublicListingUpdate);
@@ -174,14 +173,18 @@ public class ConstructUpkeepTests : ConstructTestBase
     }
 
     [Fact]
-    public void ShutDownFreesThePortAndStartsAgainForPlayersStillWaiting()
+    public void ShutDownFreesThePortAndDoesNotStartAgainWithNobodyWaiting()
     {
         using (var player = Admit("fred", "Park"))
         {
             int port = player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port;
             // The stand-in's expected login lapses after 15 seconds, and it shuts down 20 later.
             server.WaitFor("Construct \"park\" has shut down.", 60);
-            Assert.Equal(port, player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port);
+            Assert.False(TestServer.Eventually(() => TestServer.Pids(StandIn("Park")).Count > 0 || player.Available > 0, 5));
+            // Another construct's port may have been freed since, and be handed out first.
+            using (var again = Admit("ivan", "Park"))
+            using (var other = Admit("jill", "Home"))
+                Assert.Contains(port, new[] { again, other }.Select(c => c.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port));
         }
     }
 
@@ -190,7 +193,8 @@ public class ConstructUpkeepTests : ConstructTestBase
     {
         using (var player = Admit("gina", "Dock"))
         {
-            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+            // Stopped before it checks in, so the player is still waiting for it.
+            Assert.True(TestServer.Eventually(() => TestServer.Pids(StandIn("Dock")).Count == 1, 10));
             TestServer.Run("pkill", "-STOP -f " + StandIn("Dock"));
             player.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ConstructTimedOut);
             server.WaitFor("No pings received recently from Constuct \"dock\"");

@@ -33,36 +33,6 @@ public class StartUpTests : IClassFixture<FirstRunServer>
     }
 
     [Fact]
-    public void LocalIrcServerIsStartedFromTheTemplateAndBothChannelsAreJoinedBeforeThePortsOpen()
-    {
-        string ircConfig = File.ReadAllText(server.Root + "InspIRCd/conf/inspircd.conf");
-        Assert.Contains("port=\"19602\"", ircConfig);
-        Assert.Contains("network=\"PlxsysServer\"", ircConfig);
-        Assert.Single(TestServer.Pids(server.Root + "InspIRCd/conf/inspircd.conf").Values, l => l.Contains("/usr/sbin/inspircd"));
-
-        using (var user = new IrcUser(server.IrcPort, "watcher"))
-        {
-            user.Send("WHOIS PlxsysServer");
-            string channels = user.WaitFor(" 319 ");
-            Assert.Contains("#PlxsysServer ", channels + " ");
-            Assert.Contains("#PlxsysServerLog", channels);
-        }
-        Assert.True(server.WaitFor("IRC connection to server") < server.WaitFor("listening for constructs"));
-        Assert.True(server.WaitFor("IRC connection to server") < server.WaitFor("listening for players"));
-    }
-
-    [Fact]
-    public void OnConnectCommandReachesTheIrcServer()
-    {
-        // The default command is "oper Server Server".
-        using (var user = new IrcUser(server.IrcPort, "watcher2"))
-        {
-            user.Send("WHOIS PlxsysServer");
-            user.WaitFor(" 313 ", "PlxsysServer");
-        }
-    }
-
-    [Fact]
     public void LogLinesReachBothChannels()
     {
         using (var user = new IrcUser(server.IrcPort, "reader"))
@@ -102,6 +72,63 @@ public class StartUpTests : IClassFixture<FirstRunServer>
     }
 }
 
+/// <summary>
+/// The local IRC server on a port of its own, with an admin of its own.
+/// </summary>
+public sealed class LocalIrcServer : ServerFixture
+{
+    public LocalIrcServer() : base(new TestServer(c =>
+        {
+            c = TestServer.Set(c, "ExternalIRCServerPort", TestServer.Get(c, "IRCChatServerPort") + 50);
+            c = TestServer.Set(c, "IRCAdminName", "Ada Lane");
+            c = TestServer.Set(c, "IRCAdminNickName", "ada");
+            return TestServer.Set(c, "IRCAdminEmail", "ada@example.org");
+        }))
+    {
+    }
+}
+
+public class LocalIrcTests : IClassFixture<LocalIrcServer>
+{
+    readonly TestServer server;
+
+    public LocalIrcTests(LocalIrcServer fixture)
+    {
+        server = fixture.Server;
+    }
+
+    [Fact]
+    public void LocalIrcServerIsStartedFromTheTemplateAndBothChannelsAreJoinedBeforeThePortsOpen()
+    {
+        string ircConfig = File.ReadAllText(server.Root + "InspIRCd/conf/inspircd.conf");
+        Assert.Contains($"port=\"{server.IrcPort}\"", ircConfig);
+        Assert.Contains("<admin name=\"Ada Lane\" nick=\"ada\" email=\"ada@example.org\">", ircConfig);
+        Assert.Contains("network=\"PlxsysServer\"", ircConfig);
+        Assert.Single(TestServer.Pids(server.Root + "InspIRCd/conf/inspircd.conf").Values, l => l.Contains("/usr/sbin/inspircd"));
+
+        using (var user = new IrcUser(server.IrcPort, "watcher"))
+        {
+            user.Send("WHOIS PlxsysServer");
+            string channels = user.WaitFor(" 319 ");
+            Assert.Contains("#PlxsysServer ", channels + " ");
+            Assert.Contains("#PlxsysServerLog", channels);
+        }
+        Assert.True(server.WaitFor("IRC connection to server") < server.WaitFor("listening for constructs"));
+        Assert.True(server.WaitFor("IRC connection to server") < server.WaitFor("listening for players"));
+    }
+
+    [Fact]
+    public void OnConnectCommandReachesTheIrcServer()
+    {
+        // The default command is "oper Server Server"; the external IRC server's port is not this one.
+        using (var user = new IrcUser(server.IrcPort, "watcher2"))
+        {
+            user.Send("WHOIS PlxsysServer");
+            user.WaitFor(" 313 ", "PlxsysServer");
+        }
+    }
+}
+
 public class ConfigTests
 {
     [Fact]
@@ -110,6 +137,8 @@ public class ConfigTests
         using (var server = new TestServer(c => c.Replace("ConfigVersion: 0.1", "ConfigVersion: 0.0")))
         {
             Assert.True(TestServer.Eventually(() => Directory.GetFiles(server.Root, "ConfigMasterServer Backup (v0.0) *.txt").Length == 1, 30));
+            string made = Path.GetFileNameWithoutExtension(Directory.GetFiles(server.Root, "ConfigMasterServer Backup *").Single()).Substring(33);
+            Assert.InRange(DateTime.Now - DateTime.ParseExact(made, "yyyy-MM-dd_HH-mm-ss", null), TimeSpan.Zero, TimeSpan.FromMinutes(1));
             server.WaitFor("IRC");
             Assert.Equal(ResourceDefinition.ConfigMasterServer.DefaultConfig(), File.ReadAllText(server.Root + "ConfigMasterServer.txt"));
         }

@@ -140,14 +140,14 @@ public sealed class TestServer : IDisposable
         try { return File.ReadAllText($"/proc/{pid}/cmdline"); } catch (IOException) { return null; }
     }
 
-    public static bool Eventually(Func<bool> condition, int seconds)
+    public static bool Eventually(Func<bool> condition, int seconds, int pollMilliseconds = 100)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
             if (DateTime.UtcNow > end)
                 return false;
-            Thread.Sleep(100);
+            Thread.Sleep(pollMilliseconds);
         }
         return true;
     }
@@ -204,6 +204,8 @@ public sealed class NetClient : IDisposable
         stream = client.GetStream();
         stream.ReadTimeout = 60000;
     }
+
+    public int Available => client.Available;
 
     public void Send(MessageType type, MessageBase msg = null)
     {
