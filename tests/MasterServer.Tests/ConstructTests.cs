@@ -178,9 +178,10 @@ public class ConstructUpkeepTests : ConstructTestBase
         using (var player = Admit("fred", "Park"))
         {
             int port = player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port;
+            int standIn = TestServer.Pids(StandIn("Park")).Keys.Single();
             // The stand-in's expected login lapses after 15 seconds, and it shuts down 20 later.
             server.WaitFor("Construct \"park\" has shut down.", 60);
-            Assert.False(TestServer.Eventually(() => TestServer.Pids(StandIn("Park")).Count > 0 || player.Available > 0, 5));
+            Assert.False(TestServer.Eventually(() => TestServer.Pids(StandIn("Park")).Keys.Any(p => p != standIn) || player.Available > 0, 5));
             // Another construct's port may have been freed since, and be handed out first.
             using (var again = Admit("ivan", "Park"))
             using (var other = Admit("jill", "Home"))
