@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -59,15 +58,15 @@ public class ConstructTests : ConstructTestBase
     }
 
     /// <summary>
-    /// Ends the stand-in the server started before it checks in, and checks in in its place, with its token.
+    /// Ends the stand-in the server started and checks in in its place, with its token.
     /// </summary>
     NetClient TakeOver(string construct, out ulong token)
     {
-        Dictionary<int, string> standIn = null;
-        Assert.True(TestServer.Eventually(() => (standIn = TestServer.Pids(StandIn(construct))).Count == 1, 10, 0));
-        TestServer.Run("kill", "-KILL " + standIn.Keys.Single());
-        Assert.Equal(0, server.Count($"\"{construct.ToLower()}\" has successfully checked in."));
-        token = ulong.Parse(Regex.Match(standIn.Values.Single(), @"-connectiontoken:(\d+)").Groups[1].Value);
+        var standIn = TestServer.Pids(StandIn(construct)).Values.Single();
+        token = ulong.Parse(Regex.Match(standIn, @"-connectiontoken:(\d+)").Groups[1].Value);
+        int disconnected = server.Count("Construct Disconnected.");
+        TestServer.Run("pkill", "-KILL -f " + StandIn(construct));
+        server.WaitFor("Construct Disconnected.", 30, disconnected + 1);
         var client = new NetClient(server.ConstructPort);
         client.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg(construct, token, 20));
         return client;
@@ -93,12 +92,13 @@ public class ConstructTests : ConstructTestBase
     {
         using (var player = Admit("bert", "Square"))
         {
+            // The stand-in has checked in with its token and been told of the waiting player.
+            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
             int disconnected;
             using (var construct = TakeOver("Square", out ulong token))
             {
                 disconnected = server.Count("Construct Disconnected.");
                 Assert.False(construct.Receive<PublicListingUpdateMsg>(MessageType.PublicListingUpdate).ListPublicly);
-                Assert.Equal("bert", construct.Receive<PlayerLoginExpectedMsg>(MessageType.PlayerLoginExpected).PlayerName);
                 using (var duplicate = new NetClient(server.ConstructPort))
                 {
                     duplicate.Send(MessageType.ConstructLoginRequest, new ConstructLoginRequestMsg("Square", token, 20));
@@ -124,10 +124,17 @@ public class ConstructTests : ConstructTestBase
     {
         using (var player = Admit("cleo", "Plaza"))
         {
+            player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
             using (var construct = TakeOver("Plaza", out ulong token))
             {
                 construct.Receive<PublicListingUpdateMsg>(MessageType.PublicListingUpdate);
-                construct.Receive<PlayerLoginExpectedMsg>(MessageType.PlayerLoginExpected);
+                using (var next = Admit("kurt", "Plaza"))
+                {
+                    Assert.Equal("kurt", construct.Receive<PlayerLoginExpectedMsg>(MessageType.PlayerLoginExpected).PlayerName);
+                    construct.Send(MessageType.PlayerLoginExpectedConfirmed, new PlayerLoginExpectedConfirmedMsg("kurt", 4321, 99, 5));
+                    var authorised = next.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+                    Assert.Equal((4321, 99UL, 5L), (authorised.Port, authorised.ConnectionToken, authorised.ConstructDBCreateTimeUTCTicks));
+                }
 
                 construct.Send(MessageType.LogToMasterServer, new LogToMasterServerMsg("all quiet", Logger.LogType.Warning));
                 server.WaitFor("WARNING: >plaza: all quiet");
@@ -154,10 +161,6 @@ public class ConstructTests : ConstructTestBase
                         Assert.Equal(1, plaza.MaxPlayers);
                     }
                 }
-
-                construct.Send(MessageType.PlayerLoginExpectedConfirmed, new PlayerLoginExpectedConfirmedMsg("cleo", 4321, 99, 5));
-                var authorised = player.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
-                Assert.Equal((4321, 99UL, 5L), (authorised.Port, authorised.ConnectionToken, authorised.ConstructDBCreateTimeUTCTicks));
             }
         }
     }

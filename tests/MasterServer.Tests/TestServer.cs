@@ -140,14 +140,14 @@ public sealed class TestServer : IDisposable
         try { return File.ReadAllText($"/proc/{pid}/cmdline"); } catch (IOException) { return null; }
     }
 
-    public static bool Eventually(Func<bool> condition, int seconds, int pollMilliseconds = 100)
+    public static bool Eventually(Func<bool> condition, int seconds)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
             if (DateTime.UtcNow > end)
                 return false;
-            Thread.Sleep(pollMilliseconds);
+            Thread.Sleep(100);
         }
         return true;
     }
