@@ -20,13 +20,10 @@ public sealed class ConstructFixture : ServerFixture
     }
 }
 
-public abstract class ConstructTestBase : IClassFixture<ConstructFixture>
+public abstract class ConstructTestBase : ServerTests<ConstructFixture>
 {
-    protected readonly TestServer server;
-
-    protected ConstructTestBase(ConstructFixture fixture)
+    protected ConstructTestBase(ConstructFixture fixture) : base(fixture)
     {
-        server = fixture.Server;
     }
 
     /// <summary>

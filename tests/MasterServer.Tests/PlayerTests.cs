@@ -45,13 +45,10 @@ public sealed class PlayerServer : ServerFixture
     }
 }
 
-public class PlayerTests : IClassFixture<PlayerServer>
+public class PlayerTests : ServerTests<PlayerServer>
 {
-    readonly TestServer server;
-
-    public PlayerTests(PlayerServer fixture)
+    public PlayerTests(PlayerServer fixture) : base(fixture)
     {
-        server = fixture.Server;
     }
 
     NetClient LogIn(string player, string construct = "Town")

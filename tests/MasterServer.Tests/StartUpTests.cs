@@ -14,13 +14,10 @@ public sealed class FirstRunServer : ServerFixture
     }
 }
 
-public class StartUpTests : IClassFixture<FirstRunServer>
+public class StartUpTests : ServerTests<FirstRunServer>
 {
-    readonly TestServer server;
-
-    public StartUpTests(FirstRunServer fixture)
+    public StartUpTests(FirstRunServer fixture) : base(fixture)
     {
-        server = fixture.Server;
     }
 
     [Fact]
@@ -88,13 +85,10 @@ public sealed class LocalIrcServer : ServerFixture
     }
 }
 
-public class LocalIrcTests : IClassFixture<LocalIrcServer>
+public class LocalIrcTests : ServerTests<LocalIrcServer>
 {
-    readonly TestServer server;
-
-    public LocalIrcTests(LocalIrcServer fixture)
+    public LocalIrcTests(LocalIrcServer fixture) : base(fixture)
     {
-        server = fixture.Server;
     }
 
     [Fact]

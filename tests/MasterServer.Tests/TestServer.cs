@@ -190,6 +190,19 @@ public abstract class ServerFixture : IDisposable
 }
 
 /// <summary>
+/// The tests of a class, on their fixture's server.
+/// </summary>
+public abstract class ServerTests<TFixture> : IClassFixture<TFixture> where TFixture : ServerFixture
+{
+    protected readonly TestServer server;
+
+    protected ServerTests(TFixture fixture)
+    {
+        server = fixture.Server;
+    }
+}
+
+/// <summary>
 /// A player or construct connection: messages framed with their length first, as ServerTerminal
 /// frames them.
 /// </summary>
