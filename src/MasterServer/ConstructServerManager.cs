@@ -416,15 +416,16 @@ namespace MasterServer
 
             int port;
             
-            // If the process fails to start after this, the popped port is not pushed back, so
-            // every failed start leaves one fewer port for later constructs.
             if (!TryGetAvailablePort(out port))
                 return 3;
 
 			ulong connectionToken = Network.GetConnectionToken();
 			var process = StartConstructProcess (constructName, port, connectionToken);
 			if (process == null)
+			{
+				availablePorts.Push (port);
 				return 4;
+			}
 
 			ConstructInfo info = new ConstructInfo (constructName, port, process, connectionToken);
 			// The construct is registered as soon as its process starts, before it checks in, so a

@@ -20,9 +20,25 @@ public sealed class ConstructFixture : ServerFixture
     }
 }
 
-public abstract class ConstructTestBase : ServerTests<ConstructFixture>
+/// <summary>
+/// A server with a single construct port, started while the construct server program is away.
+/// </summary>
+public sealed class SinglePortServer : ServerFixture
 {
-    protected ConstructTestBase(ConstructFixture fixture) : base(fixture)
+    public static readonly string Program = Path.GetFileName(typeof(ConstructServer).Assembly.Location);
+
+    public SinglePortServer() : base(new TestServer(c => TestServer.Set(c, "LastAssignedConstructPort", TestServer.Get(c, "FirstAssignedConstructPort")), root =>
+        {
+            PlayerServer.WriteConstruct(root, "Meadow", "BackgroundMusicShuffle: false\n");
+            File.Move(root + Program, root + Program + ".away");
+        }, rootPathArgument: false))
+    {
+    }
+}
+
+public abstract class ConstructTestBase<TFixture> : ServerTests<TFixture> where TFixture : ServerFixture
+{
+    protected ConstructTestBase(TFixture fixture) : base(fixture)
     {
     }
 
@@ -48,7 +64,7 @@ public abstract class ConstructTestBase : ServerTests<ConstructFixture>
 
 }
 
-public class ConstructTests : ConstructTestBase
+public class ConstructTests : ConstructTestBase<ConstructFixture>
 {
     public ConstructTests(ConstructFixture fixture) : base(fixture)
     {
@@ -166,7 +182,7 @@ public class ConstructTests : ConstructTestBase
 /// <summary>
 /// On a server of their own, so that the constructs they leave running stay out of the way.
 /// </summary>
-public class ConstructUpkeepTests : ConstructTestBase
+public class ConstructUpkeepTests : ConstructTestBase<ConstructFixture>
 {
     public ConstructUpkeepTests(ConstructFixture fixture) : base(fixture)
     {
@@ -202,6 +218,26 @@ public class ConstructUpkeepTests : ConstructTestBase
             Assert.True(TestServer.Eventually(() => TestServer.Pids(StandIn("Dock")).Count == 0, 10));
             using (var again = Admit("hugo", "Dock"))
                 again.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised);
+        }
+    }
+}
+
+public class ConstructStartFailureTests : ConstructTestBase<SinglePortServer>
+{
+    public ConstructStartFailureTests(SinglePortServer fixture) : base(fixture)
+    {
+    }
+
+    [Fact]
+    public void FailedStartGivesItsPortBack()
+    {
+        // Closed only at the end: a late disconnect of it could drop the next connection, given the same handle.
+        using (var player = Admit("lena", "Meadow"))
+        {
+            player.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ServerError);
+            File.Move(server.Root + SinglePortServer.Program + ".away", server.Root + SinglePortServer.Program);
+            using (var next = Admit("mara", "Meadow"))
+                Assert.Equal(server.PlayerPort + 3, next.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port);
         }
     }
 }
