@@ -191,11 +191,13 @@ public static class Compression {
 	
 	public static int SevenBitDecodeInteger(byte[] bytes, int startingIndex, out int length) {
 		int retInt = 0;
+		int shift = 0;
 		int curIndex = startingIndex - 1;
 		do {
 			curIndex++;
-			retInt <<= 7;
-			retInt |= bytes[curIndex] & 0x7F;
+			// The encoder writes the lowest seven bits first.
+			retInt |= (bytes[curIndex] & 0x7F) << shift;
+			shift += 7;
 		} while ((bytes[curIndex] & 0x80) == 0x80);
 
 		length = curIndex - startingIndex + 1;

@@ -20,8 +20,17 @@ public class CrossAssemblyBinaryFormatter {
 	}
 
 	public sealed class AllowAllAssemblyVersionsDeserializationBinder : SerializationBinder {
+		// Plain values that can stand alone in a message, such as its type number.
+		static readonly Type[] PlainTypes = { typeof(bool), typeof(byte), typeof(short), typeof(ushort), typeof(int), typeof(uint), typeof(long), typeof(ulong), typeof(float), typeof(double), typeof(string) };
+
+		// Only this program's own types and plain values are read back. Any other type is refused
+		// before it is made, since the bytes come from another program.
 		public override Type BindToType(string assemblyName, string typeName) {
-			return Type.GetType(String.Format("{0}, {1}", typeName, Assembly.GetExecutingAssembly().FullName));
+			Type type = Type.GetType(String.Format("{0}, {1}", typeName, Assembly.GetExecutingAssembly().FullName))
+				?? PlainTypes.FirstOrDefault(t => t.FullName == typeName);
+			if (type == null)
+				throw new SerializationException($"Type \"{typeName}\" is not allowed in a message.");
+			return type;
 		}
 	}
 }

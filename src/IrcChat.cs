@@ -132,7 +132,7 @@ public class IrcChat {
 		try {
 			RegisterListeners();
 			connection.Connect();
-			connections.Add(this);
+			lock (connections) connections.Add(this);
 			Logger.LogVerbose(string.Format("IRC connection to server \"{0}\" established.", Address), true);
 		}
 		catch (Exception e) {
@@ -197,7 +197,9 @@ public class IrcChat {
 			connection.Sender.Part(reason, new string[]{ validChannel });
 		} catch (Exception e) {
 			Logger.LogError(string.Format("Error leaving channel \"{0}\" on server \"{1}\": {2}", validChannel, Address, e.Message), true);
+			return false;
 		}
+		channels.Remove(validChannel);
 
 		return true;
 	}
@@ -260,8 +262,10 @@ public class IrcChat {
 
 	public static void DisconnectAll(string reason) {
 		List<IrcChat> connectionsToDisconect = new List<IrcChat>();
-		foreach (var connection in connections) {
-			connectionsToDisconect.Add(connection);
+		lock (connections) {
+			foreach (var connection in connections) {
+				connectionsToDisconect.Add(connection);
+			}
 		}
 
 		foreach (var irc in connectionsToDisconect) {
@@ -277,7 +281,7 @@ public class IrcChat {
 				LeaveChannel(channel, "quit");
 			}
 			connection.Disconnect(reason);
-			connections.Remove(this);
+			lock (connections) connections.Remove(this);
 		} else {
 			UnregisterListeners();
 		}

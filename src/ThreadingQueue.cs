@@ -70,11 +70,14 @@ public class ThreadingQueue<T> : IEnumerable<T> {
 		}
 	}
 
+	// Enumerates a copy taken under the lock, so other threads may go on using the queue.
 	public IEnumerator<T> GetEnumerator() {
-		return queue.GetEnumerator();
+		lock (queue) {
+			return new List<T>(queue).GetEnumerator();
+		}
 	}
 
 	IEnumerator IEnumerable.GetEnumerator() {
-		return queue.GetEnumerator();
+		return GetEnumerator();
 	}
 }

@@ -11,9 +11,9 @@ namespace MasterServer
 {
     /// <summary>
     /// Keeps track of construct processes, hands out their ports, queues players until a construct
-    /// checks in and drops constructs that stop pinging. Nothing here takes a lock, but the cleanup
-    /// timer runs on a thread pool thread, so its loop over constructs can overlap with calls from
-    /// other threads.
+    /// checks in and drops constructs that stop pinging. Nothing here takes a lock: the cleanup
+    /// timer fires on a thread pool thread, but hands its check to the network update thread,
+    /// which makes every other call here.
     /// </summary>
     public static class ConstructServerManager
 	{
@@ -84,7 +84,7 @@ namespace MasterServer
 			// The config value is in seconds and the interval is in milliseconds, so 2.5 becomes
 			// 2500.
 			timer.Interval = (int)(Config.ConfigFile.ConstructCheckupIntervalSeconds * 1000f);
-			timer.Elapsed += CloseUnresponsiveConstructs;
+			timer.Elapsed += (source, e) => Network.QueueUpdate(() => CloseUnresponsiveConstructs(source, e));
 			constructPingTimout = Config.ConfigFile.ConstructPingTimeout;
 			SetupAvailablePorts ();
 		}

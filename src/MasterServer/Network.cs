@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 
 namespace MasterServer
@@ -229,6 +230,14 @@ namespace MasterServer
         public static void DoUpdates()
         {
             while(events.TryDequeue(out action)) { action.Invoke(); }
+        }
+
+        /// <summary>
+        /// Queues an action to run on the update thread after the events already queued.
+        /// </summary>
+        public static void QueueUpdate(Action update)
+        {
+            events.Enqueue(update);
         }
 
         /// <summary>
@@ -505,7 +514,16 @@ namespace MasterServer
             if(bytes.Length == 0) { return; }
             short type;
             MessageBase msg;
-            MessageComposer.Deserialize(bytes, out type, out msg);
+            // A message that cannot be read, or that names a type no message holds, is dropped.
+            try
+            {
+                MessageComposer.Deserialize(bytes, out type, out msg);
+            }
+            catch(SerializationException ex)
+            {
+                Logger.LogWarning($"Unreadable message received on player protocol: {ex.Message}", true);
+                return;
+            }
 
             switch((MessageType)type)
             {
@@ -551,7 +569,16 @@ namespace MasterServer
             if(bytes.Length == 0) { return; }
             short type;
             MessageBase msg;
-            MessageComposer.Deserialize(bytes, out type, out msg);
+            // A message that cannot be read, or that names a type no message holds, is dropped.
+            try
+            {
+                MessageComposer.Deserialize(bytes, out type, out msg);
+            }
+            catch(SerializationException ex)
+            {
+                Logger.LogWarning($"Unreadable message received on construct protocol: {ex.Message}", true);
+                return;
+            }
 
             switch((MessageType)type)
             {
@@ -700,6 +727,14 @@ namespace MasterServer
 
             // Exactify the construct name.
             msg.RequestedConstruct = ConstructServices.GetConstructExactName(msg.RequestedConstruct);
+
+            // A connection logs in once; another login on it is out of stage.
+            if(connectedPlayers.ContainsKey(player))
+            {
+                Logger.Log($"Player \"{msg.UserName}\" login declined. The connection is already logged in as \"{connectedPlayers[player].Name}\".", true);
+                DisconnectPlayerWithReason(player, ConnectionDeclinedMsg.Reason.UnexpectedMessage);
+                return;
+            }
 
             Debug.Assert(connectedPlayers.ContainsKey(player) == false);
 
@@ -1033,7 +1068,7 @@ namespace MasterServer
             if(connectedConstructs.TryGetValue(construct, out cdata))
             {
                 ConstructServerManager.SetConstructPlayers(cdata.NameLower, msg.ConnectedPlayers);
-                Logger.LogVerbose(String.Format($"Received connected players update from construct \"{cdata.NameLower}\": {String.Join(",", msg.ConnectedPlayers)}"), true);
+                Logger.LogVerbose($"Received connected players update from construct \"{cdata.NameLower}\": {String.Join(",", msg.ConnectedPlayers)}", true);
             }
         }
 

@@ -186,6 +186,13 @@ namespace MasterServer
                     clientFilePaths.Add(replyMsg.ResourceFilePaths[i], replyMsg.ResourceHashes[i]);
                 }
             }
+            for (int i = 0; i < replyMsg.AssetFilePaths.Length; i++)
+            {
+                if (!clientFilePaths.ContainsKey(replyMsg.AssetFilePaths[i]))
+                {
+                    clientFilePaths.Add(replyMsg.AssetFilePaths[i], replyMsg.AssetHashes[i]);
+                }
+            }
 
             // Holds the codes and paths the client must have. Using a set removes assets shared
             // between resource sets, so each one is hashed and sent once.

@@ -42,6 +42,8 @@ namespace NetBase
             catch (Exception ex)
             {
                 Logger.LogError(ex.ToString() + $": Can't connect to port {port}", true);
+                m_socket.Close();
+                m_socket = null;
                 return;
             }
 
@@ -58,11 +60,14 @@ namespace NetBase
                 if (m_socket != null)
                 {
                     m_Closed = true;
-                    foreach(ConnectedClient client in connectedClients.Values)
+                    lock (connectedClients)
                     {
-                        client.Stop();
+                        foreach(ConnectedClient client in connectedClients.Values)
+                        {
+                            client.Stop();
+                        }
+                        connectedClients.Clear();
                     }
-                    connectedClients.Clear();
                     m_socket.Close();
 
                     m_socket = null;
@@ -78,13 +83,16 @@ namespace NetBase
         {
             long key = client.Handle.ToInt64();
             ConnectedClient cachedClient;
-            if (!connectedClients.TryGetValue(key, out cachedClient))
+            lock (connectedClients)
             {
-                return false;
-            }
+                if (!connectedClients.TryGetValue(key, out cachedClient))
+                {
+                    return false;
+                }
 
-            cachedClient.Stop();
-            connectedClients.Remove(key);
+                cachedClient.Stop();
+                connectedClients.Remove(key);
+            }
             return true;
         }
 
@@ -95,18 +103,24 @@ namespace NetBase
             Array.Copy(sizeBytes, 0, toSend, 0, 4);
             Array.Copy(data, 0, toSend, 4, data.Length);
 
-            foreach (ConnectedClient client in connectedClients.Values)
+            lock (connectedClients)
             {
-                client.Send(toSend);
+                foreach (ConnectedClient client in connectedClients.Values)
+                {
+                    client.Send(toSend);
+                }
             }
         }
 
         public bool SendMessageToClient(byte[] data, Socket client)
         {
             ConnectedClient cachedClient;
-            if (!connectedClients.TryGetValue(client.Handle.ToInt64(), out cachedClient))
+            lock (connectedClients)
             {
-                return false;
+                if (!connectedClients.TryGetValue(client.Handle.ToInt64(), out cachedClient))
+                {
+                    return false;
+                }
             }
 
             byte[] toSend = new byte[data.Length + 4];
@@ -132,25 +146,30 @@ namespace NetBase
             try
             {
                 Socket clientSocket = m_socket.EndAccept(asyn);
+                // Accepting goes on before this client is dealt with, so nothing that happens to it
+                // stops the server taking the next one.
+                m_socket.BeginAccept(
+                    new AsyncCallback(OnClientConnection), null);
 
                 ConnectedClient client = new ConnectedClient(clientSocket);
                 client.MessageRecived += OnMessageRecived;
                 client.Disconnected += OnClientDisconnection;
 
                 long handleKey = clientSocket.Handle.ToInt64();
-                if (connectedClients.ContainsKey(handleKey))
+                lock (connectedClients)
                 {
-                    Logger.LogError($"Client with handle key '{handleKey}' already exist!", true);
-                    return;
+                    if (connectedClients.ContainsKey(handleKey))
+                    {
+                        Logger.LogError($"Client with handle key '{handleKey}' already exist!", true);
+                        clientSocket.Close();
+                        return;
+                    }
+                    connectedClients.Add(handleKey, client);
                 }
-                connectedClients.Add(handleKey, client);
                 // Listening starts once the client is known, so a reply to its first message finds it.
                 client.StartListen();
 
                 RaiseClientConnected(clientSocket);
-
-                m_socket.BeginAccept(
-                    new AsyncCallback(OnClientConnection), null);
             }
             catch (ObjectDisposedException ex)
             {
@@ -166,13 +185,16 @@ namespace NetBase
         private void OnClientDisconnection(Socket socket)
         {
             long key = socket.Handle.ToInt64();
-            if (connectedClients.ContainsKey(key))
+            lock (connectedClients)
             {
-                connectedClients.Remove(key);
-            }
-            else
-            {
-                Logger.LogError($"Unknown client '{key}' has been disconncted!", true);
+                if (connectedClients.ContainsKey(key))
+                {
+                    connectedClients.Remove(key);
+                }
+                else
+                {
+                    Logger.LogError($"Unknown client '{key}' has been disconncted!", true);
+                }
             }
 
             RaiseClientDisconnected(socket);

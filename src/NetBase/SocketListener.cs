@@ -136,6 +136,14 @@ namespace NetBase
             catch (Exception ex)
             {
                 Logger.LogError("OnClientConnection: Socket failed" + ex.ToString(), true);
+                // The rest of the stream cannot be read in step any more, so the connection is
+                // dropped as it is for an invalid message size.
+                Socket socket = soc;
+                if (socket != null)
+                {
+                    OnConnectionDroped(socket);
+                    socket.Close();
+                }
             }
         }
 

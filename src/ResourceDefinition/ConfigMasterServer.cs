@@ -86,7 +86,8 @@ namespace ResourceDefinition
         public void SetupCalculatedFields()
         {
             StickiedConstructsDic = new Dictionary<string, short>();
-            foreach (var item in StickiedConstructs)
+            // An empty StickiedConstructs list reads as null.
+            foreach (var item in StickiedConstructs ?? new string[0])
             {
                 short weight = 0;
                 string[] parts = item.Split(':');

@@ -65,6 +65,8 @@ namespace ResourceDefinition
 
         public string FullscreenResolution { get; set; }
 
+        public bool FullScreen { get; set; }
+
         public float UiScalePercent { get; set; }
 
         public float ChatFontSize { get; set; }
@@ -134,7 +136,7 @@ WebDownloadTimeoutSeconds: 10
 VoxelTextureAnisoLevel: 8
 
 #### --- These options are edited from the game, although you can change them here too if you know what you're doing. --- ####
-ScreenResolution: Max
+FullscreenResolution: Max
 FullScreen: False
 UiScalePercent: 100
 ChatFontSize: 14

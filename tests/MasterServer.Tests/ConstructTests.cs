@@ -152,7 +152,7 @@ public class ConstructTests : ConstructTestBase<ConstructFixture>
                 construct.Send(MessageType.LogToMasterServer, new LogToMasterServerMsg("all quiet", Logger.LogType.Warning));
                 server.WaitFor("WARNING: >plaza: all quiet");
 
-                construct.Send(MessageType.ConnectedPlayersUpdate, new ConnectedPlayersUpdateMsg(new[] { "dora" }));
+                construct.Send(MessageType.ConnectedPlayersUpdate, new ConnectedPlayersUpdateMsg(new[] { "dora", "{kit}" }));
                 construct.Send(MessageType.ConstructMaxPlayersUpdate, ConstructMaxPlayersUpdateMsg.I.WithValues(1));
                 server.WaitFor("Received new max limit (1) update from construct plaza");
                 using (var client = new NetClient(server.PlayerPort))
@@ -170,7 +170,7 @@ public class ConstructTests : ConstructTestBase<ConstructFixture>
                     using (var stream = new MemoryStream(Compression.ZipDecodeByteArray(zipped)))
                     {
                         var plaza = ((ConstructInfoData[])CrossAssemblyBinaryFormatter.Get().Deserialize(stream)).Single(c => c.Name.ToLower() == "plaza");
-                        Assert.Equal(new[] { "dora" }, plaza.Players);
+                        Assert.Equal(new[] { "dora", "{kit}" }, plaza.Players);
                         Assert.Equal(1, plaza.MaxPlayers);
                     }
                 }

@@ -8,8 +8,8 @@ using ResourceDefinition;
 using Xunit;
 
 /// <summary>
-/// A server with the construct Town, whose resource set uses local files and a web file, and a
-/// public listing too large to send in one piece.
+/// A server with the construct Town, whose resource set uses local files and a web file, a
+/// public listing too large to send in one piece, and no stickied constructs.
 /// </summary>
 public sealed class PlayerServer : ServerFixture
 {
@@ -19,7 +19,7 @@ public sealed class PlayerServer : ServerFixture
         + "BackgroundSet:\n  Backgrounds:\n  - RightTex: Sky/right.png\n    LeftTex: Grass\n";
     public static readonly string[] TownAssets = { "Content\\Resources\\Textures/stone.png", "Content\\Resources\\Audio/wind.ogg", "Content\\Resources\\Sky/right.png" };
 
-    public PlayerServer() : base(new TestServer(c => c, root =>
+    public PlayerServer() : base(new TestServer(c => c.Replace("StickiedConstructs:\n- home:1", "StickiedConstructs:"), root =>
         {
             WriteConstruct(root, "Town", "ResourceSetNames:\n- Blocks\n", "Blocks", TownSet);
             foreach (var asset in TownAssets)
@@ -125,7 +125,7 @@ public class PlayerTests : ServerTests<PlayerServer>
     }
 
     [Fact]
-    public void LoginIsDeclinedForAnotherVersionAMissingConstructOrADuplicateName()
+    public void LoginIsDeclinedForAnotherVersionAMissingConstructADuplicateNameOrASecondLogin()
     {
         using (var client = new NetClient(server.PlayerPort))
         {
@@ -139,6 +139,8 @@ public class PlayerTests : ServerTests<PlayerServer>
             first.Receive<ResourceChallengeMsg>(MessageType.ResourceChallenge);
             using (var second = LogIn("bob"))
                 second.ReceiveDeclined(ConnectionDeclinedMsg.Reason.DuplicateLogin);
+            first.Send(MessageType.PlayerLoginRequest, new PlayerLoginRequestMsg("rob", "Town"));
+            first.ReceiveDeclined(ConnectionDeclinedMsg.Reason.UnexpectedMessage);
         }
     }
 
@@ -168,6 +170,14 @@ public class PlayerTests : ServerTests<PlayerServer>
             var files = definitions.FileBytes.Concat(assets.FileBytes).ToArray();
             client.Send(MessageType.ServerResourceRequirementsReply, new ServerResourceRequirementsReplyMsg(paths, Hashes(required.HashSeed, files), new string[0], new uint[0]));
             client.Receive<ServerResourcesConfirmedMsg>(MessageType.ServerResourcesConfirmed);
+
+            // The local files may come as assets instead.
+            using (var next = LogIn("carl"))
+            {
+                uint seed = next.Receive<ResourceChallengeMsg>(MessageType.ResourceChallenge).HashSeed;
+                next.Send(MessageType.ServerResourceRequirementsReply, new ServerResourceRequirementsReplyMsg(definitions.FilePath, Hashes(seed, definitions.FileBytes), assets.FilePath, Hashes(seed, assets.FileBytes)));
+                next.Receive<ServerResourcesConfirmedMsg>(MessageType.ServerResourcesConfirmed);
+            }
         }
     }
 
@@ -204,10 +214,17 @@ public class PlayerTests : ServerTests<PlayerServer>
     }
 
     [Fact]
-    public void AMessageOutOfStageIsDeclined()
+    public void AMessageOfAnotherTypeIsDroppedAndOneOutOfStageDeclined()
     {
         using (var client = new NetClient(server.PlayerPort))
         {
+            using (var stream = new MemoryStream())
+            {
+                CrossAssemblyBinaryFormatter.Get().Serialize(stream, (short)MessageType.PlayerLoginRequest);
+                CrossAssemblyBinaryFormatter.Get().Serialize(stream, new StringBuilder("alice"));
+                client.SendBody(stream.ToArray());
+            }
+            server.WaitFor("Type \"System.Text.StringBuilder\" is not allowed in a message.");
             client.Send(MessageType.WebResourcesAcquired, new WebResourcesAcquiredMsg());
             client.ReceiveDeclined(ConnectionDeclinedMsg.Reason.UnexpectedMessage);
         }

@@ -112,6 +112,19 @@ public class LocalIrcTests : ServerTests<LocalIrcServer>
     }
 
     [Fact]
+    public void LeavingAChannelWithAReasonLeavesIt()
+    {
+        IrcChat.Initialise();
+        var irc = new IrcChat("127.0.0.1", server.IrcPort, "leaver");
+        irc.JoinChannelWhenReady("Lobby");
+        Assert.True(irc.Connect());
+        Assert.True(TestServer.Eventually(() => irc.IsInChannel("Lobby"), 30));
+        Assert.True(irc.LeaveChannel("Lobby", "done"));
+        Assert.False(irc.IsInChannel("Lobby"));
+        irc.Disconnect("done");
+    }
+
+    [Fact]
     public void OnConnectCommandReachesTheIrcServer()
     {
         // The default command is "oper Server Server"; the external IRC server's port is not this one.

@@ -222,7 +222,11 @@ public sealed class NetClient : IDisposable
 
     public void Send(MessageType type, MessageBase msg = null)
     {
-        byte[] body = msg == null ? MessageComposer.Serialize((short)type) : MessageComposer.Serialize((short)type, msg);
+        SendBody(msg == null ? MessageComposer.Serialize((short)type) : MessageComposer.Serialize((short)type, msg));
+    }
+
+    public void SendBody(byte[] body)
+    {
         stream.Write(BitConverter.GetBytes(body.Length), 0, 4);
         stream.Write(body, 0, body.Length);
     }
