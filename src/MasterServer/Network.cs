@@ -736,8 +736,6 @@ namespace MasterServer
                 return;
             }
 
-            Debug.Assert(connectedPlayers.ContainsKey(player) == false);
-
             connectedPlayers.Add(player, new PlayerData());
             connectedPlayers[player].Name = msg.UserName;
             connectedPlayers[player].TargetConstruct = msg.RequestedConstruct;
