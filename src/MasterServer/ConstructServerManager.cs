@@ -464,7 +464,15 @@ namespace MasterServer
 
 			processInfo.UseShellExecute = false; 
 
-			return Process.Start(processInfo);
+			try
+			{
+				return Process.Start(processInfo);
+			}
+			catch (System.ComponentModel.Win32Exception ex)
+			{
+				Logger.LogError(string.Format("Construct server at \"{0}\" could not be started: {1}", filePath, ex.Message));
+				return null;
+			}
 		}
 
 		/// <summary>

@@ -231,13 +231,19 @@ public class ConstructStartFailureTests : ConstructTestBase<SinglePortServer>
     [Fact]
     public void FailedStartGivesItsPortBack()
     {
-        // Closed only at the end: a late disconnect of it could drop the next connection, given the same handle.
+        // Closed only at the end: a late disconnect of them could drop the next connection, given the same handle.
         using (var player = Admit("lena", "Meadow"))
         {
             player.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ServerError);
-            File.Move(server.Root + SinglePortServer.Program + ".away", server.Root + SinglePortServer.Program);
-            using (var next = Admit("mara", "Meadow"))
-                Assert.Equal(server.PlayerPort + 3, next.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port);
+            File.WriteAllText(server.Root + SinglePortServer.Program, "not a program");
+            using (var unrunnable = Admit("nora", "Meadow"))
+            {
+                unrunnable.ReceiveDeclined(ConnectionDeclinedMsg.Reason.ServerError);
+                File.Delete(server.Root + SinglePortServer.Program);
+                File.Move(server.Root + SinglePortServer.Program + ".away", server.Root + SinglePortServer.Program);
+                using (var next = Admit("mara", "Meadow"))
+                    Assert.Equal(server.PlayerPort + 3, next.Receive<PlayerLoginAuthorisedMsg>(MessageType.PlayerLoginAuthorised).Port);
+            }
         }
     }
 }
