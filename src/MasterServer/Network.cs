@@ -505,6 +505,26 @@ namespace MasterServer
         }
 
         /// <summary>
+        /// Reads a message. One that cannot be read, or that holds a value where a message
+        /// belongs, is logged and dropped.
+        /// </summary>
+        private static bool TryDeserialize(byte[] bytes, string protocol, out short type, out MessageBase msg)
+        {
+            try
+            {
+                MessageComposer.Deserialize(bytes, out type, out msg);
+                return true;
+            }
+            catch(Exception ex) when (ex is SerializationException || ex is InvalidCastException)
+            {
+                Logger.LogWarning($"Unreadable message received on {protocol} protocol: {ex.Message}", true);
+                type = 0;
+                msg = null;
+                return false;
+            }
+        }
+
+        /// <summary>
         /// The main method that deals with incomming messages from players.
         /// </summary>
         /// <param name="socket"></param>
@@ -514,16 +534,7 @@ namespace MasterServer
             if(bytes.Length == 0) { return; }
             short type;
             MessageBase msg;
-            // A message that cannot be read, or that names a type no message holds, is dropped.
-            try
-            {
-                MessageComposer.Deserialize(bytes, out type, out msg);
-            }
-            catch(SerializationException ex)
-            {
-                Logger.LogWarning($"Unreadable message received on player protocol: {ex.Message}", true);
-                return;
-            }
+            if(!TryDeserialize(bytes, "player", out type, out msg)) { return; }
 
             switch((MessageType)type)
             {
@@ -569,16 +580,7 @@ namespace MasterServer
             if(bytes.Length == 0) { return; }
             short type;
             MessageBase msg;
-            // A message that cannot be read, or that names a type no message holds, is dropped.
-            try
-            {
-                MessageComposer.Deserialize(bytes, out type, out msg);
-            }
-            catch(SerializationException ex)
-            {
-                Logger.LogWarning($"Unreadable message received on construct protocol: {ex.Message}", true);
-                return;
-            }
+            if(!TryDeserialize(bytes, "construct", out type, out msg)) { return; }
 
             switch((MessageType)type)
             {

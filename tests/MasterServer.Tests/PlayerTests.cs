@@ -225,6 +225,12 @@ public class PlayerTests : ServerTests<PlayerServer>
                 client.SendBody(stream.ToArray());
             }
             server.WaitFor("Type \"System.Text.StringBuilder\" is not allowed in a message.");
+            using (var stream = new MemoryStream())
+            {
+                CrossAssemblyBinaryFormatter.Get().Serialize(stream, (short)MessageType.PlayerLoginRequest);
+                CrossAssemblyBinaryFormatter.Get().Serialize(stream, "alice");
+                client.SendBody(stream.ToArray());
+            }
             client.Send(MessageType.WebResourcesAcquired, new WebResourcesAcquiredMsg());
             client.ReceiveDeclined(ConnectionDeclinedMsg.Reason.UnexpectedMessage);
         }
