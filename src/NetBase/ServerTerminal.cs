@@ -166,10 +166,11 @@ namespace NetBase
                     }
                     connectedClients.Add(handleKey, client);
                 }
-                // Listening starts once the client is known, so a reply to its first message finds it.
-                client.StartListen();
-
                 RaiseClientConnected(clientSocket);
+
+                // Listening starts once the client is known and its connection reported, so a reply
+                // to its first message finds it and the message is handled after the connection.
+                client.StartListen();
             }
             catch (ObjectDisposedException ex)
             {
